@@ -181,6 +181,12 @@ public class Host
                 break;
             case "connect" when a.Length > 1:
                 ZNet.instance.Connect(Arg(1, 0));
+                // A second of real time, for the server to answer.
+                for (int i = 0; i < 50; i++)
+                {
+                    Thread.Sleep(20);
+                    Engine.RunFrame(FrameTime);
+                }
                 break;
             case "disconnect":
                 ZNet.instance.Shutdown();
