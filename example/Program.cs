@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using BepInEx.Bootstrap;
 using ForgingPotential;
@@ -23,7 +24,17 @@ public static class Program
         }
         var host = new Host("valheim.exe");
         string line;
-        while ((line = Console.ReadLine()) != null && host.Run(line)) { }
+        while ((line = Console.ReadLine()) != null)
+        {
+            try
+            {
+                if (!host.Run(line)) break;
+            }
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is SocketException)
+            {
+                Console.WriteLine($"Can't use '{line}': {e.Message}");
+            }
+        }
     }
 }
 
