@@ -156,14 +156,10 @@ public class InventoryGui : MonoBehaviour
         m_craftButtonLabel = button.AddComponent<Text>();
     }
 
-    public string GetCraftButtonText() => m_craftButtonLabel.text;
-
     public void OnCraftPressed()
     {
         if (m_craftRecipe != null && m_craftTimer < 0f) m_craftTimer = 0f;
     }
-
-    public bool IsCrafting() => m_craftTimer >= 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
@@ -192,14 +188,14 @@ public class InventoryGui : MonoBehaviour
         var item = m_craftUpgradeItem;
         var inventory = player.GetInventory();
         if (item == null || !inventory.GetAllItems().Contains(item)) return;
-        var shared = m_craftRecipe.m_resources.Select(r => r.m_resItem.m_itemData.m_shared).ToList();
         if (m_craftRecipe.m_resources.Any(r => inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount))
         {
             player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return;
         }
         foreach (var r in m_craftRecipe.m_resources) inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
-        var failed = shared.FirstOrDefault(s => UnityEngine.Random.value >= s.m_upgradeChance);
+        var failed = m_craftRecipe.m_resources.Select(r => r.m_resItem.m_itemData.m_shared)
+            .FirstOrDefault(s => UnityEngine.Random.value >= s.m_upgradeChance);
         if (failed == null)
         {
             item.m_quality++;
