@@ -186,11 +186,7 @@ namespace BepInEx.Configuration
             var definition = new ConfigDefinition(section, key);
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
             _entries.Add(entry);
-            if (_fileValues.TryGetValue(definition, out var text))
-            {
-                try { entry.SetSerializedValue(text); }
-                catch (FormatException) { }
-            }
+            TakeFileValue(entry);
             Save();
             return entry;
         }
@@ -211,14 +207,17 @@ namespace BepInEx.Configuration
             SaveOnConfigSet = false;
             try
             {
-                foreach (var entry in _entries)
-                    if (_fileValues.TryGetValue(entry.Definition, out var text))
-                    {
-                        try { entry.SetSerializedValue(text); }
-                        catch (FormatException) { }
-                    }
+                foreach (var entry in _entries) TakeFileValue(entry);
             }
             finally { SaveOnConfigSet = save; }
+        }
+
+        // A value in the file that doesn't parse is passed over.
+        private void TakeFileValue(ConfigEntryBase entry)
+        {
+            if (!_fileValues.TryGetValue(entry.Definition, out var text)) return;
+            try { entry.SetSerializedValue(text); }
+            catch (FormatException) { }
         }
 
         public void Save()
