@@ -48,11 +48,14 @@ public class ForgeTests
     {
         using var game = new Game();
         AtTheForge(game, risk: "30");
+        game.Run("give SwordIron 1 2"); // another sword, one tier higher
         Random.InitState(2); // first roll 0.77: above the 70% success
-        game.Run("craft SwordIron Upgrader0Weapon");
+        Assert.DoesNotContain("Upgraded to Tier", game.Run("craft SwordIron Upgrader0Weapon"));
         Assert.Equal(0.7f, Idol("Upgrader0Weapon").m_upgradeChance);
         Assert.Equal(1f, Idol("Upgrader0Weapon").m_breakChance);
-        Assert.Null(Game.Item(Sword));
+        var other = Assert.Single(Game.Inventory.GetAllItems(), i => i.m_shared.m_name == Sword);
+        Assert.Equal(2, other.m_quality);
+        Assert.Empty(other.m_customData);
     }
 
     [Fact]

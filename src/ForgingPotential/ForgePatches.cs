@@ -23,6 +23,7 @@ namespace ForgingPotential
         static int _pendingQualityBefore;
         static int _pendingTotal;
         static bool _pendingIsForge;
+        static List<ItemDrop.ItemData> _pendingItemsBefore;
 
         // ---- Refine / Repair toggle ----
 
@@ -61,6 +62,7 @@ namespace ForgingPotential
             _pendingRisk = 0f;
             _pendingQualityBefore = 0;
             _pendingTotal = 0;
+            _pendingItemsBefore = null;
 
             try
             {
@@ -89,6 +91,9 @@ namespace ForgingPotential
                     return false;
                 }
 
+                // The inventory as it was before the craft: besides the item itself, only an item
+                // the game adds in its place can be the upgraded one.
+                _pendingItemsBefore = new List<ItemDrop.ItemData>(Player.m_localPlayer.GetInventory().GetAllItems());
                 _pendingIsForge = true;
                 _pendingForgeItem = item;
                 _pendingItemName = item.m_shared != null ? item.m_shared.m_name : null;
@@ -143,8 +148,9 @@ namespace ForgingPotential
 
                 // The game may swap the item instance during an upgrade. The first search looks
                 // for the name at exactly one tier higher, then falls back to any item with the
-                // same name. Only a quality greater than qBefore counts as a success; for example,
-                // q=2 before and q=3 after adds one refine step.
+                // same name; another item held before the craft is never taken. Only a quality
+                // greater than qBefore counts as a success; for example, q=2 before and q=3 after
+                // adds one refine step.
                 var upgraded = FindLiveItem(_pendingItemName, _pendingForgeItem, qBefore + 1);
                 if (upgraded == null)
                 {
@@ -193,6 +199,7 @@ namespace ForgingPotential
                 _pendingIsForge = false;
                 _pendingForgeItem = null;
                 _pendingItemName = null;
+                _pendingItemsBefore = null;
             }
         }
 
@@ -468,6 +475,10 @@ namespace ForgingPotential
                             continue;
                         }
                         if (it.m_shared.m_name != sharedName)
+                        {
+                            continue;
+                        }
+                        if (!ReferenceEquals(it, fallback) && _pendingItemsBefore != null && _pendingItemsBefore.Contains(it))
                         {
                             continue;
                         }
