@@ -106,13 +106,13 @@ namespace ForgingPotential
                 // upgrade=0.7 and break=1, which means a failed roll always breaks.
                 float percent = ForgingPotentialPlugin.GetSuccessPercent(_pendingRisk);
                 SetIdolChancesFromPercent(percent);
-                ForgingPotentialPlugin.LogAlways(
+                ForgingPotentialPlugin.LogIfEnabled(
                     string.Format("FoP refine '{0}' q={1} risk={2:0.#} success={3:0}%",
                         _pendingItemName, _pendingQualityBefore, _pendingRisk, percent));
             }
             catch (Exception ex)
             {
-                ForgingPotentialPlugin.LogAlways("DoCrafting prefix: " + ex.Message);
+                ForgingPotentialPlugin.LogIfEnabled("DoCrafting prefix: " + ex.Message);
             }
 
             // The game's DoCrafting still runs even when an exception was thrown. Because
@@ -177,7 +177,7 @@ namespace ForgingPotential
                         SetForgeTotal(_pendingForgeItem, newTotal);
                     }
 
-                    ForgingPotentialPlugin.LogAlways(string.Format(
+                    ForgingPotentialPlugin.LogIfEnabled(string.Format(
                         "FoP total {0}→{1}, risk {2:0.#}→{3:0.#} on '{4}'",
                         _pendingTotal, newTotal, baseRisk, newRisk, _pendingItemName));
 
@@ -189,7 +189,7 @@ namespace ForgingPotential
             }
             catch (Exception ex)
             {
-                ForgingPotentialPlugin.LogAlways("DoCrafting postfix: " + ex.Message);
+                ForgingPotentialPlugin.LogIfEnabled("DoCrafting postfix: " + ex.Message);
             }
             finally
             {
@@ -239,7 +239,7 @@ namespace ForgingPotential
 
             float pct = ForgingPotentialPlugin.GetSuccessPercent(newRisk);
             player.Message(MessageHud.MessageType.Center, string.Format("Repaired to {0:0}%", pct));
-            ForgingPotentialPlugin.LogAlways(string.Format(
+            ForgingPotentialPlugin.LogIfEnabled(string.Format(
                 "FoP REPAIR '{0}' risk {1:0.#}→{2:0.#} ({3:0}%)",
                 item.m_shared?.m_name, risk, newRisk, pct));
         }
@@ -312,7 +312,7 @@ namespace ForgingPotential
             }
             catch (Exception ex)
             {
-                ForgingPotentialPlugin.LogAlways("TryConsumeOneIdol: " + ex.Message);
+                ForgingPotentialPlugin.LogIfEnabled("TryConsumeOneIdol: " + ex.Message);
                 return false;
             }
         }
@@ -669,7 +669,7 @@ namespace ForgingPotential
 
             if (!_idolLogOnce)
             {
-                ForgingPotentialPlugin.LogAlways("Idol chance fields initialized on " + patched + " items.");
+                ForgingPotentialPlugin.LogIfEnabled("Idol chance fields initialized on " + patched + " items.");
                 _idolLogOnce = true;
             }
         }
@@ -1104,7 +1104,7 @@ namespace ForgingPotential
                     if (nBattle > 0 || nArmor > 0)
                     {
                         ScheduleIdolDrop(prefab, pos, bossTier, nBattle, nArmor);
-                        ForgingPotentialPlugin.LogAlways(
+                        ForgingPotentialPlugin.LogIfEnabled(
                             string.Format("Boss idol drop '{0}' tier={1} battle={2} protection={3} starMult={4}",
                                 prefab, bossTier, nBattle, nArmor, mult));
                     }
@@ -1154,7 +1154,7 @@ namespace ForgingPotential
             }
             catch (Exception ex)
             {
-                ForgingPotentialPlugin.LogAlways("OnDeath idol drops: " + ex.Message);
+                ForgingPotentialPlugin.LogIfEnabled("OnDeath idol drops: " + ex.Message);
             }
         }
 
@@ -1203,7 +1203,7 @@ namespace ForgingPotential
             {
                 SpawnIdols(BattlePrefabs, tier, nBattle, deathPos, Quaternion.identity);
                 SpawnIdols(ArmorPrefabs, tier, nArmor, deathPos, Quaternion.identity);
-                ForgingPotentialPlugin.LogAlways(
+                ForgingPotentialPlugin.LogIfEnabled(
                     string.Format("Instant idol drop '{0}' battle={1} protection={2}", prefab, nBattle, nArmor));
             }
             else
@@ -1229,7 +1229,7 @@ namespace ForgingPotential
                     {
                         SpawnIdols(BattlePrefabs, tier, nBattle, deathPos, Quaternion.identity);
                         SpawnIdols(ArmorPrefabs, tier, nArmor, deathPos, Quaternion.identity);
-                        ForgingPotentialPlugin.LogAlways("Idol drop fallback spawn (no ragdoll) '" + prefab + "'");
+                        ForgingPotentialPlugin.LogIfEnabled("Idol drop fallback spawn (no ragdoll) '" + prefab + "'");
                     }
                 }
             }
@@ -1242,13 +1242,13 @@ namespace ForgingPotential
             if (ragdoll != null)
             {
                 AttachMarker(ragdoll, tier, nBattle, nArmor);
-                ForgingPotentialPlugin.LogAlways("Idol drop attached to ragdoll (spawns on body despawn)");
+                ForgingPotentialPlugin.LogIfEnabled("Idol drop attached to ragdoll (spawns on body despawn)");
             }
             else
             {
                 SpawnIdols(BattlePrefabs, tier, nBattle, deathPos, Quaternion.identity);
                 SpawnIdols(ArmorPrefabs, tier, nArmor, deathPos, Quaternion.identity);
-                ForgingPotentialPlugin.LogAlways("Idol drop fallback spawn (ragdoll not found)");
+                ForgingPotentialPlugin.LogIfEnabled("Idol drop fallback spawn (ragdoll not found)");
             }
         }
 
@@ -1387,7 +1387,7 @@ namespace ForgingPotential
 
             if (prefab == null)
             {
-                ForgingPotentialPlugin.LogAlways("SpawnIdols: prefab not found '" + name + "'");
+                ForgingPotentialPlugin.LogIfEnabled("SpawnIdols: prefab not found '" + name + "'");
                 return;
             }
 
@@ -1413,7 +1413,7 @@ namespace ForgingPotential
                 }
                 catch (Exception ex)
                 {
-                    ForgingPotentialPlugin.LogAlways("SpawnIdols: " + name + " failed: " + ex.Message);
+                    ForgingPotentialPlugin.LogIfEnabled("SpawnIdols: " + name + " failed: " + ex.Message);
                 }
             }
         }
@@ -1422,7 +1422,7 @@ namespace ForgingPotential
         {
             SpawnIdols(BattlePrefabs, tier, nBattle, pos, Quaternion.identity);
             SpawnIdols(ArmorPrefabs, tier, nArmor, pos, Quaternion.identity);
-            ForgingPotentialPlugin.LogAlways(
+            ForgingPotentialPlugin.LogIfEnabled(
                 string.Format("Ragdoll despawn idol drop tier={0} battle={1} protection={2}",
                     tier, nBattle, nArmor));
         }

@@ -121,7 +121,7 @@ namespace ForgingPotential
 
                         var postfix = new HarmonyMethod(typeof(ForgePatches), nameof(ForgePatches.ItemData_GetTooltip_Postfix));
                         _harmony.Patch(m, postfix: postfix);
-                        LogAlways($"Patched ItemData.GetTooltip ({m.GetParameters().Length} args)");
+                        LogIfEnabled($"Patched ItemData.GetTooltip ({m.GetParameters().Length} args)");
                     }
                 }
                 catch (Exception e2)
@@ -208,7 +208,7 @@ namespace ForgingPotential
             return configEntry;
         }
 
-        internal static void LogAlways(string msg)
+        internal static void LogIfEnabled(string msg)
         {
             // Silent before Awake sets Instance, and also while mod logs are off.
             if (Instance == null) return;
@@ -260,7 +260,7 @@ namespace ForgingPotential
             _lastWriteUtc = w;
             if (_configSync != null && !_configSync.IsSourceOfTruth) return;
             _config.Reload();
-            ForgingPotentialPlugin.LogAlways("Config file changed on disk — reloaded.");
+            ForgingPotentialPlugin.LogIfEnabled("Config file changed on disk — reloaded.");
         }
 
         private DateTime ReadWriteTime()
