@@ -213,7 +213,7 @@ namespace ForgingPotential
             // Silent before Awake sets Instance, and also while mod logs are off.
             if (Instance == null) return;
             if (EnableModLogs == null || !EnableModLogs.Value) return;
-            Instance.Logger.LogInfo("[Forging Potential] " + msg);
+            Instance.Logger.LogInfo($"[{ModName}] {msg}");
         }
     }
 
