@@ -124,9 +124,9 @@ namespace ForgingPotential
                         LogIfEnabled($"Patched ItemData.GetTooltip ({m.GetParameters().Length} args)");
                     }
                 }
-                catch (Exception e2)
+                catch (Exception ex)
                 {
-                    Logger.LogWarning($"[{ModName}] GetTooltip patch: {e2.Message}");
+                    Logger.LogWarning($"[{ModName}] GetTooltip patch: {ex.Message}");
                 }
 
                 // Added after all entries are bound, so a reload picks up every setting.
