@@ -1142,14 +1142,13 @@ namespace ForgingPotential
                     return;
                 }
 
-                int n = mult;
                 if (mob.IsBattle)
                 {
-                    ScheduleIdolDrop(prefab, pos, mob.Tier, n, 0);
+                    ScheduleIdolDrop(prefab, pos, mob.Tier, mult, 0);
                 }
                 else
                 {
-                    ScheduleIdolDrop(prefab, pos, mob.Tier, 0, n);
+                    ScheduleIdolDrop(prefab, pos, mob.Tier, 0, mult);
                 }
             }
             catch (Exception ex)
