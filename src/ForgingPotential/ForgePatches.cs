@@ -539,10 +539,10 @@ namespace ForgingPotential
             // The upgrader prefabs are also looked up by name for tiers 0 to 7, since they may not
             // be listed in m_items. Patching the same prefab twice just writes the same values
             // again.
-            for (int t = 0; t <= 7; t++)
+            for (int t = 0; t < BattlePrefabs.Length; t++)
             {
-                PatchUpgraderItem(db.GetItemPrefab("Upgrader" + t + "Weapon"), upgrade, breakChance);
-                PatchUpgraderItem(db.GetItemPrefab("Upgrader" + t + "Armor"), upgrade, breakChance);
+                PatchUpgraderItem(db.GetItemPrefab(BattlePrefabs[t]), upgrade, breakChance);
+                PatchUpgraderItem(db.GetItemPrefab(ArmorPrefabs[t]), upgrade, breakChance);
             }
         }
 
@@ -661,10 +661,10 @@ namespace ForgingPotential
                 }
             }
 
-            for (int t = 0; t <= 7; t++)
+            for (int t = 0; t < BattlePrefabs.Length; t++)
             {
-                PatchIdolRecipeChance(db.GetItemPrefab("Upgrader" + t + "Weapon"), ref patched);
-                PatchIdolRecipeChance(db.GetItemPrefab("Upgrader" + t + "Armor"), ref patched);
+                PatchIdolRecipeChance(db.GetItemPrefab(BattlePrefabs[t]), ref patched);
+                PatchIdolRecipeChance(db.GetItemPrefab(ArmorPrefabs[t]), ref patched);
             }
 
             if (!_idolLogOnce)
