@@ -363,7 +363,7 @@ namespace ForgingPotential
                 if (handleAlt)
                 {
                     bool crafting = IsCraftingInProgress(gui);
-                    int frame = UnityEngine.Time.frameCount;
+                    int frame = Time.frameCount;
                     // The frame check stops both the Update and the UpdateRecipe paths from
                     // toggling twice in one frame. Only the Update path passes handleAlt, and
                     // toggling is blocked while a craft timer is running.
