@@ -566,17 +566,17 @@ namespace ForgingPotential
             }
 
             var shared = id.m_itemData.m_shared;
-            var tSh = shared.GetType();
-            var upF = AccessTools.Field(tSh, "m_upgradeChance");
-            if (upF != null && upF.FieldType == typeof(float))
+            var sharedType = shared.GetType();
+            var upgradeField = AccessTools.Field(sharedType, "m_upgradeChance");
+            if (upgradeField != null && upgradeField.FieldType == typeof(float))
             {
-                upF.SetValue(shared, upgrade);
+                upgradeField.SetValue(shared, upgrade);
             }
 
-            var brkF = AccessTools.Field(tSh, "m_breakChance");
-            if (brkF != null && brkF.FieldType == typeof(float))
+            var breakField = AccessTools.Field(sharedType, "m_breakChance");
+            if (breakField != null && breakField.FieldType == typeof(float))
             {
-                brkF.SetValue(shared, breakChance);
+                breakField.SetValue(shared, breakChance);
             }
         }
 
@@ -694,23 +694,23 @@ namespace ForgingPotential
             }
 
             var shared = id.m_itemData.m_shared;
-            var t = shared.GetType();
+            var sharedType = shared.GetType();
             bool any = false;
 
-            var up = AccessTools.Field(t, "m_upgradeChance");
-            if (up != null && up.FieldType == typeof(float))
+            var upgradeField = AccessTools.Field(sharedType, "m_upgradeChance");
+            if (upgradeField != null && upgradeField.FieldType == typeof(float))
             {
                 // This is the default after the DB loads, with upgrade at 1 and break at 0.
                 // SetIdolChancesFromPercent then overrides both values before each refine at this
                 // station.
-                up.SetValue(shared, 1f);
+                upgradeField.SetValue(shared, 1f);
                 any = true;
             }
 
-            var brk = AccessTools.Field(t, "m_breakChance");
-            if (brk != null && brk.FieldType == typeof(float))
+            var breakField = AccessTools.Field(sharedType, "m_breakChance");
+            if (breakField != null && breakField.FieldType == typeof(float))
             {
-                brk.SetValue(shared, 0f);
+                breakField.SetValue(shared, 0f);
                 any = true;
             }
 
