@@ -291,9 +291,9 @@ namespace ForgingPotential
                 {
                     if (it?.m_shared == null) continue;
                     var sn = it.m_shared.m_name ?? "";
-                    bool isUp = sn.IndexOf("upgrader", StringComparison.OrdinalIgnoreCase) >= 0
+                    bool isIdol = sn.IndexOf("upgrader", StringComparison.OrdinalIgnoreCase) >= 0
                              || sn.IndexOf("idol", StringComparison.OrdinalIgnoreCase) >= 0;
-                    if (!isUp) continue;
+                    if (!isIdol) continue;
                     if (!string.IsNullOrEmpty(requiredName))
                     {
                         if (sn == requiredName) { idol = it; break; }
