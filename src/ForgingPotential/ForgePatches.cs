@@ -478,10 +478,6 @@ namespace ForgingPotential
                         {
                             continue;
                         }
-                        if (!ReferenceEquals(it, fallback) && _pendingItemsBefore != null && _pendingItemsBefore.Contains(it))
-                        {
-                            continue;
-                        }
 
                         // Inside the name filter, an exact reference match wins first, then a
                         // match at the expected quality. Otherwise the last item with that name is
@@ -489,6 +485,10 @@ namespace ForgingPotential
                         if (fallback != null && ReferenceEquals(it, fallback))
                         {
                             return it;
+                        }
+                        if (_pendingItemsBefore != null && _pendingItemsBefore.Contains(it))
+                        {
+                            continue;
                         }
 
                         if (expectedQuality > 0 && it.m_quality == expectedQuality)
